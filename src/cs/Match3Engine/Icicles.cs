@@ -1,0 +1,18 @@
+using Microsoft.Xna.Framework;
+using Microsoft.Xna.Framework.Graphics;
+using ProjectMercury;
+using ProjectMercury.Emitters;
+using ProjectMercury.Modifiers;
+using ProjectMercury.Renderers;
+
+namespace Match3
+{
+    enum IceicleTypes
+    {
+        One,
+        Two,
+        OneMirrowed,
+        TwoMirrowed,
+        Size
+    }
+}
