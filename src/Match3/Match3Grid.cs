@@ -5,26 +5,9 @@ using Microsoft.Xna.Framework.Content;
 using Microsoft.Xna.Framework.Audio;
 using ProjectMercury;
 using System;
-using Wp7Helper;
 
 namespace Match3
 {
-    enum RowColumn
-    {
-        Row,
-        Column
-    }
-
-
-    enum IceicleTypes
-    {
-        One,
-        Two,
-        OneMirrowed,
-        TwoMirrowed
-    }
-
-
     class Match3Grid
     {
         Match3Sprite _Match3Cursor = new Match3Sprite(null);

@@ -70,7 +70,7 @@ namespace Match3
             base.Initialize();
         }
 
-        protected override void OnExiting(Object sender, EventArgs args)
+        protected override void OnExiting(Object sender, ExitingEventArgs args)
         {
        }
 

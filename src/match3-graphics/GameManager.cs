@@ -9,8 +9,6 @@ using Microsoft.Xna.Framework.Media;
 using System.Xml.Serialization;
 using ProjectMercury;
 using ProjectMercury.Emitters;
-using ProjectMercury.Initializers;
-using ProjectMercury.Modifiers;
 using ProjectMercury.Renderers;
 
 namespace Match3
