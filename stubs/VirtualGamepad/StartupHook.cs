@@ -31,8 +31,12 @@ public static unsafe class StartupHook
     static delegate* unmanaged<int, IntPtr> _Open;
     static delegate* unmanaged<IntPtr, int, byte, int> _SetVirtualButton;
     static delegate* unmanaged<int*, byte*> _GetKeyboardState;
+    static delegate* unmanaged<IntPtr, void> _Close;
+    static delegate* unmanaged<int, int> _DetachVirtual;
 
     static IntPtr _Joystick;
+    static int _DeviceIndex;
+    static volatile bool _Unplugged;
 
     [DllImport("libc.so.6")]
     static extern IntPtr dlopen(string fileName, int flags);
@@ -53,9 +57,12 @@ public static unsafe class StartupHook
         return joystick != IntPtr.Zero && _SetVirtualButton(joystick, button, (byte)(pressed ? 1 : 0)) == 0;
     }
 
-    public static bool IsAttached
+    /// <summary>
+    /// unplugs the controller, or plugs it in again
+    /// </summary>
+    public static void SetPluggedIn(bool pluggedIn)
     {
-        get { return _Joystick != IntPtr.Zero; }
+        _Unplugged = !pluggedIn;
     }
 
     static void Run()
@@ -79,14 +86,27 @@ public static unsafe class StartupHook
                 continue;
             }
 
+            if (_Unplugged)
+            {
+                if (_Joystick != IntPtr.Zero)
+                {
+                    IntPtr joystick = _Joystick;
+                    _Joystick = IntPtr.Zero;
+                    _Close(joystick);
+                    _DetachVirtual(_DeviceIndex);
+                    Array.Clear(held);
+                }
+                continue;
+            }
+
             if (_Joystick == IntPtr.Zero)
             {
-                int index = _AttachVirtual(1 /* game controller */, 6, 15, 0);
-                if (index < 0)
+                _DeviceIndex = _AttachVirtual(1 /* game controller */, 6, 15, 0);
+                if (_DeviceIndex < 0)
                 {
                     continue;
                 }
-                _Joystick = _Open(index);
+                _Joystick = _Open(_DeviceIndex);
             }
 
             byte* keys = _GetKeyboardState(null);
@@ -117,6 +137,8 @@ public static unsafe class StartupHook
         _Open = (delegate* unmanaged<int, IntPtr>)NativeLibrary.GetExport(sdl, "SDL_JoystickOpen");
         _SetVirtualButton = (delegate* unmanaged<IntPtr, int, byte, int>)NativeLibrary.GetExport(sdl, "SDL_JoystickSetVirtualButton");
         _GetKeyboardState = (delegate* unmanaged<int*, byte*>)NativeLibrary.GetExport(sdl, "SDL_GetKeyboardState");
+        _Close = (delegate* unmanaged<IntPtr, void>)NativeLibrary.GetExport(sdl, "SDL_JoystickClose");
+        _DetachVirtual = (delegate* unmanaged<int, int>)NativeLibrary.GetExport(sdl, "SDL_JoystickDetachVirtual");
         _WasInit = (delegate* unmanaged<uint, uint>)NativeLibrary.GetExport(sdl, "SDL_WasInit");
         return true;
     }
