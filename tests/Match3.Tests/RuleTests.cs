@@ -202,6 +202,7 @@ namespace Match3.Tests
             GameHost.Do(() =>
             {
                 Assert.Equal(1, (int)GameHost.Get(Play.Level, "_CurrentLevel"));
+                Assert.InRange((double)GameHost.Get(Play.Level, "_TimeInSeconds"), 190, 200);
                 Assert.Equal(new Point(6, 6), Play.Grid.GridSize);
                 Assert.Equal(new List<int> { 0, 1, 2, 3, 5 }, (List<int>)GameHost.Get(Play.Grid, "_SpritesToUse"));
             });
