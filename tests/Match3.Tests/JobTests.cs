@@ -1,7 +1,5 @@
 using System;
 using System.Collections.Generic;
-using System.IO.IsolatedStorage;
-using System.Linq;
 using Microsoft.Xna.Framework;
 using Microsoft.Xna.Framework.GamerServices;
 using Microsoft.Xna.Framework.Input;

@@ -1,5 +1,3 @@
-using System.Collections.Generic;
-using Match3;
 using Xunit;
 using static Match3.GameManager;
 
