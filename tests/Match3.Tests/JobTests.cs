@@ -266,10 +266,7 @@ namespace Match3.Tests
             Assert.Same(level, Play.Level);
             GameHost.WaitFor(() => (double)GameHost.Get(Play.Level, "_TimeInSeconds") < seconds);
 
-            GameHost.Press(StartupHook.ButtonBack);
-            GameHost.Press(StartupHook.ButtonDPadDown);
-            GameHost.WaitFor(() => Play.SelectorStands(GameHost.Get(GameHost.Manager, "_Match3MenuPaused")));
-            GameHost.Press(StartupHook.ButtonA);
+            Play.PauseAndExitToMenu();
             GameHost.WaitFor(() => GameHost.Manager.CurrentState == StateType.Menu);
         }
 

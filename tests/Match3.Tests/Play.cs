@@ -62,10 +62,7 @@ namespace Match3.Tests
                         GameHost.Key(Microsoft.Xna.Framework.Input.Keys.Escape, 27);
                         break;
                     case StateType.PausedMenu:
-                        GameHost.Press(StartupHook.ButtonBack);
-                        GameHost.Press(StartupHook.ButtonDPadDown);
-                        GameHost.WaitFor(() => SelectorStands(GameHost.Get(GameHost.Manager, "_Match3MenuPaused")));
-                        GameHost.Press(StartupHook.ButtonA);
+                        PauseAndExitToMenu();
                         break;
                     case StateType.Menu:
                         if (MenuTab == "Main")
@@ -80,6 +77,17 @@ namespace Match3.Tests
                 }
             }
             Assert.Fail("the main menu was not reached");
+        }
+
+        /// <summary>
+        /// Back opens the pause menu (or sets its selector on the first item), then "Exit to menu"
+        /// </summary>
+        public static void PauseAndExitToMenu()
+        {
+            GameHost.Press(StartupHook.ButtonBack);
+            GameHost.Press(StartupHook.ButtonDPadDown);
+            GameHost.WaitFor(() => SelectorStands(GameHost.Get(GameHost.Manager, "_Match3MenuPaused")));
+            GameHost.Press(StartupHook.ButtonA);
         }
 
         public static bool SelectorStands(object menu)
