@@ -2,6 +2,7 @@ using System;
 using System.Collections.Generic;
 using Microsoft.Xna.Framework;
 using Microsoft.Xna.Framework.GamerServices;
+using Microsoft.Xna.Framework.Graphics;
 using Microsoft.Xna.Framework.Input;
 using Microsoft.Xna.Framework.Media;
 using ProjectMercury;
@@ -207,6 +208,17 @@ namespace Match3.Tests
             GameHost.Press(StartupHook.ButtonA);
             GameHost.WaitFor(() => (int)GameHost.Get(Play.Level, "_CurrentLevel") == 2);
             Assert.Equal(new List<int> { 15, 3, 4, 5, 12 }, GameHost.Do(() => (List<int>)GameHost.Get(Play.Grid, "_SpritesToUse")));
+            Assert.Empty(GameHost.Do(() =>
+            {
+                Texture2D icons = Play.Cells(Play.Grid)[0, 0].Sprite.SpriteTexture;
+                Color[] tile = new Color[128 * 128];
+                return ((List<int>)GameHost.Get(Play.Grid, "_SpritesToUse")).FindAll(icon =>
+                {
+                    Point position = (Point)GameHost.Call(Play.Grid, "CalculateSpritePosOnTexture", icon);
+                    icons.GetData(0, new Rectangle(position.X, position.Y, 128, 128), tile, 0, tile.Length);
+                    return Array.Exists(tile, pixel => pixel.A < 255);
+                });
+            }));
             Assert.False(Play.Flag(Play.Levels, "_bDrawLevelClearedText"));
         }
 
