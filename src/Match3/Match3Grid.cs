@@ -756,6 +756,9 @@ namespace Match3
                     RepositionMatchingSprites();
                     _Match3Handled = false;
                     ClearElements();
+                    // check if all blocs are cleared
+                    if (IsCleared())
+                        _bCleared = true;
                 }
                 else
                 {
@@ -777,9 +780,6 @@ namespace Match3
                             {
                                 _RepositionMatchingSprites = true;
                                 _waitTimeMillis = 1000;
-                                // check if all blocs are cleared
-                                if (IsCleared())
-                                    _bCleared = true;
                             }
                             else
                             {
@@ -968,12 +968,12 @@ namespace Match3
 
                         case IceicleTypes.OneMirrowed:
                             texture = _TextureIcicle_01;
-                            effects = SpriteEffects.None;
+                            effects = SpriteEffects.FlipHorizontally;
                             break;
 
                         case IceicleTypes.TwoMirrowed:
                             texture = _TextureIcicle_02;
-                            effects = SpriteEffects.FlipHorizontally;
+                            effects = SpriteEffects.None;
                             break;
                     }
 
@@ -1007,12 +1007,12 @@ namespace Match3
 
                         case IceicleTypes.OneMirrowed:
                             texture = _TextureIcicle_01;
-                            effects = SpriteEffects.FlipVertically;
+                            effects = SpriteEffects.FlipVertically | SpriteEffects.FlipHorizontally;
                             break;
 
                         case IceicleTypes.TwoMirrowed:
                             texture = _TextureIcicle_02;
-                            effects = SpriteEffects.FlipVertically | SpriteEffects.FlipHorizontally;
+                            effects = SpriteEffects.FlipVertically;
                             break;
                     }
                     spriteBatch.Draw(texture, destRect, null, Color.White, rotation, origin, effects, 0);
@@ -1045,12 +1045,12 @@ namespace Match3
 
                         case IceicleTypes.OneMirrowed:
                             texture = _TextureIcicle_01;
-                            effects = SpriteEffects.None;
+                            effects = SpriteEffects.FlipHorizontally;
                             break;
 
                         case IceicleTypes.TwoMirrowed:
                             texture = _TextureIcicle_02;
-                            effects = SpriteEffects.FlipHorizontally;
+                            effects = SpriteEffects.None;
                             break;
                     }
                     spriteBatch.Draw(texture, destRect, null, Color.White, rotation, origin, effects, 0);
@@ -1082,12 +1082,12 @@ namespace Match3
 
                         case IceicleTypes.OneMirrowed:
                             texture = _TextureIcicle_01;
-                            effects = SpriteEffects.FlipVertically;
+                            effects = SpriteEffects.FlipVertically | SpriteEffects.FlipHorizontally;
                             break;
 
                         case IceicleTypes.TwoMirrowed:
                             texture = _TextureIcicle_02;
-                            effects = SpriteEffects.FlipVertically | SpriteEffects.FlipHorizontally;
+                            effects = SpriteEffects.FlipVertically;
                             break;
                     }
                     spriteBatch.Draw(texture, destRect, null, Color.White, rotation, origin, effects, 0);

@@ -92,30 +92,30 @@ namespace Match3
         /// </summary>
         private void Initialize()
         {
+            // init with default values, kept where no stored highscores can be read
+            HighScoreData newHSD = new HighScoreData("Sam", 1000000, new DateTime(2011, 11, 22));
+            _Highscores[0] = newHSD;
+            newHSD = new HighScoreData("Penny", 800000, new DateTime(2011, 11, 30));
+            _Highscores[1] = newHSD;
+            newHSD = new HighScoreData("Marc", 400000, new DateTime(2011, 11, 11));
+            _Highscores[2] = newHSD;
+            newHSD = new HighScoreData("Chris", 200000, new DateTime(2011, 11, 8));
+            _Highscores[3] = newHSD;
+            newHSD = new HighScoreData("Andrea", 190000, new DateTime(2011, 11, 20));
+            _Highscores[4] = newHSD;
+            newHSD = new HighScoreData("Martin", 180000, new DateTime(2011, 11, 5));
+            _Highscores[5] = newHSD;
+            newHSD = new HighScoreData("Sandra", 150000, new DateTime(2011, 11, 6));
+            _Highscores[6] = newHSD;
+            newHSD = new HighScoreData("Michael", 100000, new DateTime(2011, 11, 28));
+            _Highscores[7] = newHSD;
+
             try
             {
-                IsolatedStorageFile storageDev = IsolatedStorageFile.GetUserStoreForApplication();
+                using IsolatedStorageFile storageDev = IsolatedStorageFile.GetUserStoreForApplication();
 
                 if (!storageDev.FileExists(_HighScoresFilename))
                 {
-                    // init with default values
-                    HighScoreData newHSD = new HighScoreData("Sam", 1000000, new DateTime(2011, 11, 22));
-                    _Highscores[0] = newHSD;
-                    newHSD = new HighScoreData("Penny", 800000, new DateTime(2011, 11, 30));
-                    _Highscores[1] = newHSD;
-                    newHSD = new HighScoreData("Marc", 400000, new DateTime(2011, 11, 11));
-                    _Highscores[2] = newHSD;
-                    newHSD = new HighScoreData("Chris", 200000, new DateTime(2011, 11, 8));
-                    _Highscores[3] = newHSD;
-                    newHSD = new HighScoreData("Andrea", 190000, new DateTime(2011, 11, 20));
-                    _Highscores[4] = newHSD;
-                    newHSD = new HighScoreData("Martin", 180000, new DateTime(2011, 11, 5));
-                    _Highscores[5] = newHSD;
-                    newHSD = new HighScoreData("Sandra", 150000, new DateTime(2011, 11, 6));
-                    _Highscores[6] = newHSD;
-                    newHSD = new HighScoreData("Michael", 100000, new DateTime(2011, 11, 28));
-                    _Highscores[7] = newHSD;
-
                     SaveHighScores();
                 }
                 else

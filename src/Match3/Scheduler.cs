@@ -117,10 +117,10 @@ namespace Match3
             {
                 if (_EventList[i].Time < _CurrentTime.TotalGameTime.TotalMilliseconds)
                 {
+                    _RemoveEventList.Add(_EventList[i]);
+
                     // call method
                     _EventList[i].Delegate(_EventList[i].Data);
-
-                    _RemoveEventList.Add(_EventList[i]);
                 }
             }
 

@@ -36,7 +36,7 @@ namespace Match3
 
         public void OnScreenSizeChanged(Rectangle TitleSafeRect, Vector2 TopLeftSpritePos)
         {
-            int Min = Math.Min(TitleSafeRect.X, TitleSafeRect.Y);
+            int Min = Math.Min(TitleSafeRect.Width, TitleSafeRect.Height);
             _RectCursorPosOnScreen.Width = Min;
             _RectCursorPosOnScreen.Height = Min;
             _TopLeftSpritePos = TopLeftSpritePos;

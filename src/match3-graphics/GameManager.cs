@@ -196,6 +196,8 @@ namespace Match3
 
                 else if (input.SelectedController == -1)
                 {
+                    if (_CurrentState != StateType.ChooseController && _CurrentState != StateType.ConnectController)
+                        _LastState = _CurrentState;
                     _CurrentState = StateType.ChooseController;
                 }
                 else
@@ -325,7 +327,7 @@ namespace Match3
 
             if(gameTime.ElapsedGameTime.TotalMilliseconds > 0)
             {
-                float scaleFactor = 0.05f / (float)gameTime.ElapsedGameTime.TotalMilliseconds;
+                float scaleFactor = 0.18f * (float)gameTime.ElapsedGameTime.TotalSeconds;
 
                 if(_bScaleUp)
                     _PressStartScale+=scaleFactor;

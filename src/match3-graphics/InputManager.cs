@@ -92,6 +92,7 @@ namespace Match3
                         if (state.Buttons.Start == ButtonState.Pressed)
                         {
                             _CurrentlySelectedController = i;
+                            _bControllerDisconnected = false;
                             SignedInGamerCollection gamers = Gamer.SignedInGamers;
 
                             // return to anonymous if either gamer is null or if there are none for this controller
@@ -173,6 +174,10 @@ namespace Match3
                 // back value
                 if (state.Buttons.Back == ButtonState.Pressed)
                     _CurrentInput = _CurrentInput | Input.Back;
+
+                // start value
+                if (state.Buttons.Start == ButtonState.Pressed)
+                    _CurrentInput = _CurrentInput | Input.Start;
                 
                 // exit 
 

@@ -92,11 +92,11 @@ namespace Match3
 
             if (TextAlignment.Right == Alignment)
             {
-                offSet.X = _CurrentFont.MeasureString(str).X;
+                offSet.X = GetFont(BigFont).MeasureString(str).X;
             }
             else
             {
-                offSet = _CurrentFont.MeasureString(str) / 2;
+                offSet = GetFont(BigFont).MeasureString(str) / 2;
                 realPosition += offSet;
             }
 
@@ -125,7 +125,7 @@ namespace Match3
 
             if (TextAlignment.Right == Alignment)
             {
-                InitialVector.X = _CurrentFont.MeasureString(str).X;
+                InitialVector.X = GetFont(BigFont).MeasureString(str).X;
             }
             if (BigFont)
                 _CurrentFont = _CurrentBigFont;

@@ -66,6 +66,12 @@ namespace Match3.Tests
             GameHost.Press(StartupHook.ButtonStart);
             GameHost.WaitFor(() => GameHost.Manager.CurrentState == StateType.Menu);
             Assert.Equal("anonymous", InputManager.Instance.GamerTag);
+            Assert.False(GameHost.Do(() => InputManager.Instance.ControllerDisconnected));
+
+            // the pulsing text stands where it stands, whatever text was drawn before it
+            Action<SpriteBatch> pressStart = spriteBatch => TextManager.Instance.DrawString(spriteBatch, "Press Start to continue", true,
+                new Vector2(20, 20), Color.DarkGray, Color.FloralWhite, TextManager.TextAlignment.Left, 0.8f);
+            Assert.Equal(Play.Drawn(true, pressStart), Play.Drawn(false, pressStart));
 
             // the pad goes away during a level: the choose screen, then the level again
             Play.Choose(0);
@@ -113,6 +119,11 @@ namespace Match3.Tests
                 () => GameHost.Press(StartupHook.ButtonBack),
                 () => GameHost.Key(Keys.Escape, 27),
             };
+            // a score ends where the column ends, whatever text was drawn before it
+            Action<SpriteBatch> score = spriteBatch => TextManager.Instance.DrawString(spriteBatch, "1000000", false,
+                new Vector2(600, 20), Color.DarkGray, Color.FloralWhite, TextManager.TextAlignment.Right);
+            Assert.Equal(Play.Drawn(false, score), Play.Drawn(true, score));
+
             foreach (Action back in ways)
             {
                 Play.Choose(1);

@@ -1,3 +1,6 @@
+using System;
+using Microsoft.Xna.Framework;
+using Microsoft.Xna.Framework.Graphics;
 using Xunit;
 using static Match3.GameManager;
 
@@ -177,6 +180,31 @@ namespace Match3.Tests
         public static bool Flag(object target, string name)
         {
             return GameHost.Do(() => (bool)GameHost.Get(target, name));
+        }
+
+        /// <summary>
+        /// the pixels that the text manager draws, after a text of the big or the small font
+        /// </summary>
+        public static Color[] Drawn(bool bigFontBefore, Action<SpriteBatch> draw)
+        {
+            return GameHost.Do(() =>
+            {
+                GraphicsDevice device = GameClass.Instance.GraphicsDevice;
+                using (RenderTarget2D target = new RenderTarget2D(device, 640, 160))
+                using (SpriteBatch spriteBatch = new SpriteBatch(device))
+                {
+                    device.SetRenderTarget(target);
+                    device.Clear(Color.Black);
+                    spriteBatch.Begin();
+                    TextManager.Instance.DrawString(spriteBatch, "", bigFontBefore, Vector2.Zero, Color.Black, Color.Black, TextManager.TextAlignment.Left);
+                    draw(spriteBatch);
+                    spriteBatch.End();
+                    device.SetRenderTarget(null);
+                    Color[] pixels = new Color[640 * 160];
+                    target.GetData(pixels);
+                    return pixels;
+                }
+            });
         }
     }
 }

@@ -18,6 +18,16 @@ namespace Match3.Tests
             GameHost.Start();
             GameHost.Do(() =>
             {
+                // a stored table that can't be read: the defaults, which take new entries
+                using (IsolatedStorageFileStream file = IsolatedStorageFile.GetUserStoreForApplication().CreateFile("highscores.dat"))
+                {
+                    file.WriteByte((byte)'<');
+                }
+                Highscore unreadable = new Highscore();
+                GameHost.Call(unreadable, "Initialize");
+                Assert.True(unreadable.Add(new Highscore.HighScoreData("Ann", 450000, new DateTime(2020, 1, 2))));
+                Assert.Equal("Sam", unreadable.GetHighscore(0).PlayerName);
+
                 IsolatedStorageFile.GetUserStoreForApplication().DeleteFile("highscores.dat");
                 Highscore scores = new Highscore();
                 GameHost.Call(scores, "Initialize");
