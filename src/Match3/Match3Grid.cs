@@ -107,11 +107,11 @@ namespace Match3
             _Match3Cursor.TextureRectSize = new Point(32, 32);
             _Match3Cursor.TintColor = _NormalCursorColor;
 
-            Texture2D TextureSprite = Content.Load<Texture2D>("Ice");
-            Texture2D TextureBackground = Content.Load<Texture2D>("Icons_Christmas");
+            Texture2D TextureBackground = Content.Load<Texture2D>("Ice");
+            Texture2D TextureSprite = Content.Load<Texture2D>("Icons_Christmas");
             _TextureIcicle_01 = Content.Load<Texture2D>("Icicle_01");
             _TextureIcicle_02 = Content.Load<Texture2D>("Icicle_02");
-            _SpritesPerRow = TextureBackground.Width / _SpriteSize.X;
+            _SpritesPerRow = TextureSprite.Width / _SpriteSize.X;
 
             _SoundEffectSwitch = Content.Load<Microsoft.Xna.Framework.Audio.SoundEffect>("Sounds/Switch");
             _SoundEffectMove = Content.Load<Microsoft.Xna.Framework.Audio.SoundEffect>("Sounds/FingerPop");
@@ -124,7 +124,7 @@ namespace Match3
             _ParticleEffectExplosion.Initialise();
             _ParticleEffectExplosion.LoadContent(Content);
 
-            FillRandomly(TextureBackground, TextureSprite, _SpriteSize);
+            FillRandomly(TextureSprite, TextureBackground, _SpriteSize);
         }
 
 
