@@ -225,9 +225,9 @@ namespace Match3
 
         void SwitchSprites(Microsoft.Xna.Framework.Point P1, Microsoft.Xna.Framework.Point P2, bool AdjustSpritePositions)
         {
-            Match3Sprite tmitz = _Match3GridElements[P1.Y, P1.X].Sprite;
+            Match3Sprite tempSprite = _Match3GridElements[P1.Y, P1.X].Sprite;
             _Match3GridElements[P1.Y, P1.X].Sprite = _Match3GridElements[P2.Y, P2.X].Sprite;
-            _Match3GridElements[P2.Y, P2.X].Sprite = tmitz;
+            _Match3GridElements[P2.Y, P2.X].Sprite = tempSprite;
 
             if (AdjustSpritePositions)
             {
@@ -543,7 +543,7 @@ namespace Match3
                 }
 
                 var aboveTop = 0;
-                var Counter = 0;
+                var lowestMatchingRow = 0;
                 var remainingMatchCount = matchCountColumn;
 
                 for (y = _GridSize.Y-1; y >= 0; y--)
@@ -553,9 +553,9 @@ namespace Match3
                         var sprite = _Match3GridElements[y, x].Sprite;
                         aboveTop++;
                         
-                        if (Counter == 0)
+                        if (lowestMatchingRow == 0)
                         {
-                            Counter = y;
+                            lowestMatchingRow = y;
                         }
 
                         sprite.CurrentPosition = new Vector2(sprite.CurrentPosition.X, (-aboveTop * currentPosY));
@@ -564,12 +564,12 @@ namespace Match3
                     }
                 }
                
-                for (var i = 0; i < Counter; i++)
+                for (var i = 0; i < lowestMatchingRow; i++)
                 {
                     if (_Match3GridElements[i, x].IsMatching == false)
                     {
                         var count = 0;
-                        for (var j = i; j <= Counter; j++)
+                        for (var j = i; j <= lowestMatchingRow; j++)
                         {
                             if (_Match3GridElements[j, x].IsMatching == true)
                             {

@@ -299,15 +299,15 @@ namespace Match3
                 
                 float MaxNameLength = 0.0f;
 
-                SpriteFont _Font = TextManager.Instance.GetFont(false);
+                SpriteFont font = TextManager.Instance.GetFont(false);
 
                 for (int i = 0; i < Highscore.Instance.TotalCount; i++)
                 {
-                    Highscore.HighScoreData Local = Highscore.Instance.GetHighscore(i);
+                    Highscore.HighScoreData Entry = Highscore.Instance.GetHighscore(i);
 
-                    String sTemp = string.Format("{0}. {1}", i + 1, Local.PlayerName);
+                    String sTemp = string.Format("{0}. {1}", i + 1, Entry.PlayerName);
 
-                    float Wid = _Font.MeasureString(sTemp).X;
+                    float Wid = font.MeasureString(sTemp).X;
 
                     if (Wid > MaxNameLength)
                         MaxNameLength = Wid;
@@ -317,11 +317,11 @@ namespace Match3
 
                 for (int i = 0; i < Highscore.Instance.TotalCount; i++)
                 {
-                    Highscore.HighScoreData Local = Highscore.Instance.GetHighscore(i);
+                    Highscore.HighScoreData Entry = Highscore.Instance.GetHighscore(i);
 
-                    String ScoreString = Local.Score.ToString();
+                    String ScoreString = Entry.Score.ToString();
 
-                    float Wid = _Font.MeasureString(ScoreString).X;
+                    float Wid = font.MeasureString(ScoreString).X;
 
                     if (Wid > MaxScoreLength)
                         MaxScoreLength = Wid;
@@ -331,11 +331,11 @@ namespace Match3
 
                 for (int i = 0; i < Highscore.Instance.TotalCount; i++)
                 {
-                    Highscore.HighScoreData Local = Highscore.Instance.GetHighscore(i);
+                    Highscore.HighScoreData Entry = Highscore.Instance.GetHighscore(i);
 
-                    String sDateString = Local.Date.ToShortDateString();
+                    String sDateString = Entry.Date.ToShortDateString();
 
-                    float Wid = _Font.MeasureString(sDateString).X;
+                    float Wid = font.MeasureString(sDateString).X;
 
                     if (Wid > MaxDateLength)
                         MaxDateLength = Wid;
@@ -343,22 +343,22 @@ namespace Match3
 
                 for (int i = 0; i < Highscore.Instance.TotalCount; i++)
                 {
-                    Highscore.HighScoreData Local = Highscore.Instance.GetHighscore(i);
+                    Highscore.HighScoreData Entry = Highscore.Instance.GetHighscore(i);
 
-                    String sTemp = string.Format("{0}. {1}", i + 1, Local.PlayerName);
+                    String sTemp = string.Format("{0}. {1}", i + 1, Entry.PlayerName);
 
                     TextManager.Instance.DrawString(spriteBatch, sTemp, false, RectPosHS, Color.DarkGray, Color.FloralWhite, TextManager.TextAlignment.Left);
 
                     Vector2 p = RectPosHS;
-                    p.X += MaxNameLength + MaxScoreLength + _Font.MeasureString("  ").X;
+                    p.X += MaxNameLength + MaxScoreLength + font.MeasureString("  ").X;
 
-                    TextManager.Instance.DrawString(spriteBatch, Local.Score.ToString(), false, p, Color.DarkGray, Color.FloralWhite, TextManager.TextAlignment.Right);
+                    TextManager.Instance.DrawString(spriteBatch, Entry.Score.ToString(), false, p, Color.DarkGray, Color.FloralWhite, TextManager.TextAlignment.Right);
 
-                    p.X += MaxDateLength + _Font.MeasureString("   ").X;
+                    p.X += MaxDateLength + font.MeasureString("   ").X;
 
-                    TextManager.Instance.DrawString(spriteBatch, Local.Date.ToShortDateString(), false, p, Color.DarkGray, Color.FloralWhite, TextManager.TextAlignment.Right);
+                    TextManager.Instance.DrawString(spriteBatch, Entry.Date.ToShortDateString(), false, p, Color.DarkGray, Color.FloralWhite, TextManager.TextAlignment.Right);
 
-                    RectPosHS.Y += _Font.MeasureString(sTemp).Y;
+                    RectPosHS.Y += font.MeasureString(sTemp).Y;
                 }
             }
         }
