@@ -77,7 +77,7 @@ namespace Match3
         {
             if (_CurrentlySelectedController == -1)
             {
-                PlayerIndex index = (PlayerIndex)0;
+                PlayerIndex index = PlayerIndex.One;
 
                 //only one controller is supported at the time
 

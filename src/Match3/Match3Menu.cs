@@ -105,7 +105,7 @@ namespace Match3
             _RectTexture.Height = _BackgroundTexture.Height;
             _RectTexture.Width = _BackgroundTexture.Width;
 
-            _FontScale = (float)Math.Min(Viewport.Height, Viewport.Width) / 1500f;
+            _FontScale = Math.Min(Viewport.Height, Viewport.Width) / 1500f;
             _ShadowOffset = (int)(7.0f * _FontScale + 0.5f);
 
             _TextHeight = (int)TextManager.Instance.GetFont(true).MeasureString(_sPlayGame).Y;

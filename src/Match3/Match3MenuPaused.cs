@@ -86,27 +86,27 @@ namespace Match3
             _RectTexture.Height = _BackgroundTexture.Height;
             _RectTexture.Width = _BackgroundTexture.Width;
 
-            float fTex = (float)_BackgroundTexture.Width / (float)_BackgroundTexture.Height;
-            float fScreen = (float)Viewport.AspectRatio / fTex;
+            float fTex = (float)_BackgroundTexture.Width / _BackgroundTexture.Height;
+            float fScreen = Viewport.AspectRatio / fTex;
 
             if (fScreen > 1)
             {
                 // screen has same height but is wider
                 _RectTextureOnScreen.Y = 0;
                 _RectTextureOnScreen.Height = Viewport.Height;
-                _RectTextureOnScreen.Width = (int)((float)_RectTextureOnScreen.Height * fTex);
-                _RectTextureOnScreen.X = (int)((float)(Viewport.Width - _RectTextureOnScreen.Width)) / 2;
+                _RectTextureOnScreen.Width = (int)(_RectTextureOnScreen.Height * fTex);
+                _RectTextureOnScreen.X = (Viewport.Width - _RectTextureOnScreen.Width) / 2;
             }
             else
             {
                 // screen has same width, but is higher
                 _RectTextureOnScreen.X = 0;
                 _RectTextureOnScreen.Width = Viewport.Width;
-                _RectTextureOnScreen.Height = (int)((float)_RectTextureOnScreen.Width / fTex);
-                _RectTextureOnScreen.Y = (int)((float)(Viewport.Height - _RectTextureOnScreen.Height)) / 2;
+                _RectTextureOnScreen.Height = (int)(_RectTextureOnScreen.Width / fTex);
+                _RectTextureOnScreen.Y = (Viewport.Height - _RectTextureOnScreen.Height) / 2;
             }
 
-            _FontScale = (float)Math.Min(Viewport.Height, Viewport.Width) / 1500f;
+            _FontScale = Math.Min(Viewport.Height, Viewport.Width) / 1500f;
             _ShadowOffset = (int)(7.0f * _FontScale + 0.5f);
 
             _TextHeight = (int)TextManager.Instance.GetFont(true).MeasureString(_sContinueGame).Y;
