@@ -81,8 +81,7 @@ namespace Match3
         protected Rectangle GetTitleSafeArea(float percent)
         {
             Viewport viewport = graphics.GraphicsDevice.Viewport;
-            Rectangle retval = viewport.TitleSafeArea;
-            return retval;
+            return viewport.TitleSafeArea;
         }
 
         public void OnScreenSizeChanged(object sender, EventArgs e)

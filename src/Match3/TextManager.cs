@@ -86,9 +86,7 @@ namespace Match3
         public void DrawString(SpriteBatch spriteBatch, string str, bool BigFont, Vector2 Position, Color ShadowColor, Color TextColor, TextAlignment Alignment, float Scale)
         {
             Vector2 offSet      = new Vector2(0, 0);
-            Vector2 realPosition= new Vector2(0,0);
-
-            realPosition = Position;
+            Vector2 realPosition = Position;
 
             if (TextAlignment.Right == Alignment)
             {
@@ -118,24 +116,22 @@ namespace Match3
 
         private void DrawStringInternal(SpriteBatch spriteBatch, string str, bool BigFont, Vector2 Position, Color ShadowColor, Color TextColor, TextAlignment Alignment, float Scale)
         {
-            Vector2 InitialVector = new Vector2(0, 0);
-            Vector2 ActualVector = new Vector2(0, 0);
-
-            ActualVector = Position;
+            Vector2 offSet = new Vector2(0, 0);
+            Vector2 realPosition = Position;
 
             if (TextAlignment.Right == Alignment)
             {
-                InitialVector.X = GetFont(BigFont).MeasureString(str).X;
+                offSet.X = GetFont(BigFont).MeasureString(str).X;
             }
             if (BigFont)
                 _CurrentFont = _CurrentBigFont;
             else
                 _CurrentFont = _CurrentSmallFont;
 
-            spriteBatch.DrawString(_CurrentFont, str, ActualVector, ShadowColor, 0.0f, InitialVector, Scale, SpriteEffects.None, 0.5f);
-            ActualVector.X -= 1;
-            ActualVector.Y -= 1;
-            spriteBatch.DrawString(_CurrentFont, str, ActualVector, TextColor, 0.0f, InitialVector, Scale, SpriteEffects.None, 0.5f);
+            spriteBatch.DrawString(_CurrentFont, str, realPosition, ShadowColor, 0.0f, offSet, Scale, SpriteEffects.None, 0.5f);
+            realPosition.X -= 1;
+            realPosition.Y -= 1;
+            spriteBatch.DrawString(_CurrentFont, str, realPosition, TextColor, 0.0f, offSet, Scale, SpriteEffects.None, 0.5f);
         }
     }
 }
